@@ -1,0 +1,10 @@
+namespace JustQuery
+{
+    internal enum ColumnRelationshipState
+    {
+        Unchanged,
+        New,
+        Modified,
+        Removed
+    }
+}

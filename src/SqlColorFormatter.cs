@@ -1,0 +1,32 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+using System.Windows.Documents;
+
+namespace JustQuery
+{
+    public class SqlColorFormatter:IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            FlowDocument fd = new FlowDocument();
+            
+            string x = value as string;
+
+            if (string.IsNullOrEmpty(x))
+            {
+                return fd;
+            }
+
+            fd.Blocks.Add(new Paragraph(new Run(x)));
+
+            return fd;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return null;
+        }
+    }
+
+}
