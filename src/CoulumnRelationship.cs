@@ -3,13 +3,6 @@ using System;
 
 namespace JustQuery
 {
-    internal enum ColumnRelationshipState
-    {
-        New,
-        Modified,
-        Unchanged
-    }
-
     internal class ColumnRelationship
     {
         internal ColumnRelationshipState State;

@@ -117,7 +117,7 @@ namespace JustQuery
                 {
                     if(string.IsNullOrEmpty(catalog) || string.Compare(cg.Name, catalog,true)==0)
                     {
-                        foreach(Table tb in cg.Tables)
+                        foreach(Model.Table tb in cg.Tables)
                         {
                             if(string.IsNullOrEmpty(schema) || string.Compare(tb.Schema, schema, true)==0)
                             {

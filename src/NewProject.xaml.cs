@@ -238,6 +238,7 @@ namespace JustQuery
 
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
+            ((BoolStringClass)((FrameworkElement)sender).DataContext).IsSelected = true;
             foreach (var bsc in CatalogList)
             {
                 if(bsc.IsSelected)
@@ -250,6 +251,7 @@ namespace JustQuery
 
         private void CheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
+            ((BoolStringClass)((FrameworkElement)sender).DataContext).IsSelected = false;
             bool canFinish = false;
             foreach (var bsc in CatalogList)
             {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Data.SqlClient;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization;
-using System.Data.Odbc;
 using System.IO;
 using JustQuery.DbAccess;
 

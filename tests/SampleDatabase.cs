@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using JustQuery.DbAccess;
+using JustQuery.Model;
+
+namespace JustQuery.Tests
+{
+    /// <summary>
+    /// The sample database "jq_sample" on the PostgreSQL and MariaDB servers named by JQ_PGSQL_SERVER
+    /// and JQ_MYSQL_SERVER (localhost by default), made anew once per run.
+    /// </summary>
+    internal static class SampleDatabase
+    {
+        public const string Name = "jq_sample";
+
+        private static readonly string[] Tables =
+        {
+            "CREATE TABLE customers (id INT PRIMARY KEY, name VARCHAR(50))",
+            "CREATE TABLE products (id INT PRIMARY KEY, name VARCHAR(50))",
+            "CREATE TABLE orders (id INT PRIMARY KEY, customer_id INT, FOREIGN KEY (customer_id) REFERENCES customers (id))",
+            "CREATE TABLE order_items (id INT PRIMARY KEY, order_id INT, product_id INT, quantity INT, FOREIGN KEY (order_id) REFERENCES orders (id), FOREIGN KEY (product_id) REFERENCES products (id))",
+            "CREATE TABLE invoices (id INT PRIMARY KEY, customer_id INT, order_id INT, FOREIGN KEY (customer_id) REFERENCES customers (id), FOREIGN KEY (order_id) REFERENCES orders (id))",
+            "CREATE TABLE shipments (id INT PRIMARY KEY, order_item_id INT, FOREIGN KEY (order_item_id) REFERENCES order_items (id))",
+            "CREATE TABLE notes (id INT PRIMARY KEY, body VARCHAR(200))",
+        };
+
+        private static readonly HashSet<string> Created = new HashSet<string>();
+
+        /// <summary>The provider with its connection details set as the New Project wizard sets them.</summary>
+        public static IDbAccessProvider Provider(string rdbms)
+        {
+            var dbap = Helpers.GetDbProvider(rdbms);
+            dbap.Server = Environment.GetEnvironmentVariable(rdbms == "PostgreSQL" ? "JQ_PGSQL_SERVER" : "JQ_MYSQL_SERVER") ?? "localhost";
+            dbap.Port = 0;
+            dbap.UserID = Environment.GetEnvironmentVariable("JQ_DB_USER") ?? "justquery";
+            dbap.Password = Environment.GetEnvironmentVariable("JQ_DB_PASSWORD") ?? "justquery";
+            dbap.UseIntegratedAuthentication = false;
+            lock (Created)
+            {
+                if (Created.Add(rdbms))
+                {
+                    Execute(dbap, null, "DROP DATABASE IF EXISTS " + Name + (rdbms == "PostgreSQL" ? " WITH (FORCE)" : string.Empty), "CREATE DATABASE " + Name);
+                    Execute(dbap, Name, Tables);
+                }
+            }
+            return dbap;
+        }
+
+        /// <summary>A project imported from the sample database, as New Project makes it.</summary>
+        public static Project Import(string rdbms)
+        {
+            return Project.ReadProjectFromDbSchema(Provider(rdbms), new List<string> { Name });
+        }
+
+        private static void Execute(IDbAccessProvider dbap, string catalog, params string[] statements)
+        {
+            using (var cnn = dbap.GetDbConnection(catalog))
+            {
+                cnn.Open();
+                foreach (var sql in statements)
+                {
+                    var cmd = cnn.CreateCommand();
+                    cmd.CommandText = sql;
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+    }
+}
