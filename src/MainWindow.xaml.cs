@@ -134,7 +134,7 @@ namespace JustQuery
                 _currentProject.WriteBase0Outputs(directoryPath);
                 Mouse.OverrideCursor = null;
                 var results = await SearchResult.SearchJoinsUsingZigZagsAsync(_selectedColumns, Path.Combine(directoryPath, "Meta_RI.txt"), _currentProject, _cts.Token);
-                foreach (SearchResult r in results)
+                foreach (SearchResult r in results ?? new List<SearchResult>())
                 {
                     // check if valid joinpath
                     if (r.NumOfJoins == 0 || r.Path == null) 
@@ -264,7 +264,7 @@ namespace JustQuery
         {
             if (string.IsNullOrEmpty(TempFolderLabel.Content.ToString())) return;
 
-            System.Diagnostics.Process.Start(TempFolderLabel.Content.ToString());
+            System.Diagnostics.Process.Start(new ProcessStartInfo(TempFolderLabel.Content.ToString()) { UseShellExecute = true });
         }
 
         private void RunAllZigZags_Unchecked(object sender, RoutedEventArgs e)
@@ -817,7 +817,7 @@ namespace JustQuery
             try
             {
                 e.Handled = true;
-                Process.Start("http://www.velrara.com/help.html");
+                Process.Start(new ProcessStartInfo("http://www.velrara.com/help.html") { UseShellExecute = true });
             }
             catch
             {/* eat it */}

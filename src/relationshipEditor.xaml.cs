@@ -131,7 +131,7 @@ namespace JustQuery
                     }
                 }
             }
-            _proj.IsModified = hasUpdates;
+            _proj.IsModified |= hasUpdates;
             this.DialogResult = true;
             this.Close();
         }

@@ -55,11 +55,16 @@ namespace JustQuery.Tests
         }
 
         [Fact]
-        public void SaveThenOpenGivesBackTheProject()
+        public void SaveThenOpenGivesBackTheProjectWhileTheTreeListensToIt()
         {
             var proj = SampleDatabase.Import("PostgreSQL");
             proj.Comments = "sample";
             proj.Relationships[0].IsEnabled = false;
+            // the main window's tree binds every catalog, table and column
+            foreach (var tbl in proj.Catalogs.SelectMany(c => c.Tables))
+            {
+                tbl.PropertyChanged += (s, e) => proj.IsModified = true;
+            }
             var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jqp");
 
             proj.SaveProject(file);
