@@ -90,9 +90,11 @@ namespace JustQuery.Tests
             Assert.Equal(algorithm, result.AlgorithmName);
             Assert.Equal(Tables(aim), Tables(result));
             Assert.Equal(aim.Path.RelationshipCodes.OrderBy(c => c), result.Path.RelationshipCodes.OrderBy(c => c));
-            foreach (var line in aim.Query.Split("\r\n").Skip(2).Where(l => l.StartsWith("\tON")))
+            foreach (var join in result.Query.Split("INNER JOIN ").Skip(1))
             {
-                Assert.Contains(line.Split(" = ")[0], result.Query);
+                // each table joins ON the relationship that links it to a table before it
+                var parts = join.Split("\r\n\tON ");
+                Assert.Contains(parts[0] + ".", parts[1]);
             }
         }
 
