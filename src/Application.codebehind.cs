@@ -46,7 +46,7 @@ namespace JustQuery
         {
             var mainWindow = Application.Current.MainWindow as MainWindow;
             mainWindow.CancelSearch();
-            e.Cancel = mainWindow.SaveProjectIfDirty();
+            e.Cancel = !mainWindow.SaveProjectIfDirty();
         }
 
         private void Application_Startup(object sender, StartupEventArgs e)

@@ -16,11 +16,12 @@ namespace JustQuery
         Column _rightColumn;
         ObservableCollection<ColumnRelationship> _crList;
         internal ColumnRelationship Result { get; set; }
-        internal AddRelationship(Project proj, ObservableCollection<ColumnRelationship> crList)
+        internal AddRelationship(Project proj, ObservableCollection<ColumnRelationship> crList, ColumnRelationship toEdit = null)
         {
             InitializeComponent();
             _proj = proj;
             _crList = crList;
+            this.Result = toEdit;
 
             this.LeftTree.DataContext = _proj;
             this.RightTree.DataContext = _proj;
@@ -71,8 +72,8 @@ namespace JustQuery
         {
             foreach (var cr in _crList)
             {
-                if ((cr.Col1 == _leftColumn && cr.Col2 == _rightColumn) ||
-                    (cr.Col1 == _rightColumn && cr.Col2 == _leftColumn))
+                if (cr != this.Result && ((cr.Col1 == _leftColumn && cr.Col2 == _rightColumn) ||
+                    (cr.Col1 == _rightColumn && cr.Col2 == _leftColumn)))
                 {
                     MessageBox.Show("A relation between selected columns already exist.");
                     return;

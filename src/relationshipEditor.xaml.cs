@@ -71,14 +71,14 @@ namespace JustQuery
         private void EditRelationship_Click(object sender, RoutedEventArgs e)
         {
             var crToModify = relationList.SelectedItem as ColumnRelationship;
-            var addWindow = new AddRelationship(_proj, _columnRelations);
-            addWindow.Result = crToModify;
+            var addWindow = new AddRelationship(_proj, _columnRelations, crToModify);
             var result = addWindow.ShowDialog();
             if (result == false || result == null)
             {
                 return;
             }
 
+            RemoveButton_Click(sender, e);
             _columnRelations.Add(addWindow.Result);
         }
 
@@ -151,7 +151,10 @@ namespace JustQuery
             if (cr == null) return;
 
             cr.IsEnabled = chk.IsChecked == true;
-            cr.State = ColumnRelationshipState.Modified;
+            if (cr.State != ColumnRelationshipState.New)
+            {
+                cr.State = ColumnRelationshipState.Modified;
+            }
         }
 
         private void RemoveButton_Click(object sender, RoutedEventArgs e)
