@@ -138,6 +138,7 @@ namespace JustQuery
                                             else
                                             {
                                                 MessageBox.Show(string.Format("Ambiguous column '{0}'", c));
+                                                return null;
                                             }
                                             
                                         }
@@ -179,6 +180,10 @@ namespace JustQuery
                     table.GetQualifiedName(proj.DbAccessProvider, true),
                     rel.Conditions[0].Item1.GetQualifiedName(proj.DbAccessProvider, true),
                     rel.Conditions[0].Item2.GetQualifiedName(proj.DbAccessProvider, true));
+                for (int j = 1; j < rel.Conditions.Count; j++)
+                {
+                    result.AppendFormat("\r\n\tAND {0} = {1}", rel.Conditions[j].Item1.GetQualifiedName(proj.DbAccessProvider, true), rel.Conditions[j].Item2.GetQualifiedName(proj.DbAccessProvider, true));
+                }
             }
             result.Append("\r\n");
             return result.ToString();
@@ -215,6 +220,14 @@ namespace JustQuery
                 p.Inlines.Add(new Run(" = "));
                 p.Inlines.Add(new Run(rel.Conditions[0].Item2.GetQualifiedName(proj.DbAccessProvider, true)));
                 doc.Blocks.Add(p);
+                for (int j = 1; j < rel.Conditions.Count; j++)
+                {
+                    p = new Paragraph(new Run("        AND ") { Foreground = Brushes.Blue });
+                    p.Inlines.Add(new Run(rel.Conditions[j].Item1.GetQualifiedName(proj.DbAccessProvider, true)));
+                    p.Inlines.Add(new Run(" = "));
+                    p.Inlines.Add(new Run(rel.Conditions[j].Item2.GetQualifiedName(proj.DbAccessProvider, true)));
+                    doc.Blocks.Add(p);
+                }
             }
             return doc;
         }

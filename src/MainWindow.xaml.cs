@@ -95,15 +95,15 @@ namespace JustQuery
 
         private async void SearchButton_Click(object sender, RoutedEventArgs e)
         {
+            if (_cts != null)
+            {
+                // perform cancellation; the search's own click ends it
+                _cts.Cancel();
+                return;
+            }
+
             try
             {
-                if (_cts != null)
-                {
-                    // perform cancellation
-                    _cts.Cancel();
-                    return;
-                }
-
                 if (_selectedColumns.Count == 0) return;
 
                 IsSearchInProgress = true;
@@ -377,8 +377,7 @@ namespace JustQuery
         private void ProjectMenu_Exit_Click(object sender, RoutedEventArgs e)
         {
             CancelSearch();
-            SaveProjectIfDirty();
-            Application.Current.Shutdown();
+            Close();
         }
 
         private void HelpMenu_About_Click(object sender, RoutedEventArgs e)
@@ -439,7 +438,7 @@ namespace JustQuery
                 return;
             }
 
-            SaveProjectIfDirty();
+            if (!SaveProjectIfDirty()) return;
             OpenProject(menuItem.Header as string);
         }
 
@@ -611,6 +610,7 @@ namespace JustQuery
             {
                 Mouse.OverrideCursor = null;
                 MessageBox.Show("Error saving project file, please ensure write permissions and enough space is available");
+                return;
             }
             finally
             {
@@ -657,7 +657,7 @@ namespace JustQuery
         }
 
         /// <summary>
-        /// Returns false if cancelled, true in all other cases
+        /// Returns false if cancelled or if the changes were not saved, true in all other cases
         /// </summary>
         internal bool SaveProjectIfDirty()
         {
@@ -670,7 +670,7 @@ namespace JustQuery
 
             if (msgRes == MessageBoxResult.Yes)
                 SaveProject(false);
-            return true;
+            return msgRes == MessageBoxResult.No || !_currentProject.IsModified;
         }
 
         internal void CancelSearch()
@@ -788,7 +788,7 @@ namespace JustQuery
         private void CloseCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             e.Handled = true;
-            SaveProjectIfDirty();
+            if (!SaveProjectIfDirty()) return;
             DbSchema.DataContext = null;
             UpdateUIOnProjectOpenClose(false);
         }

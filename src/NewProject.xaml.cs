@@ -67,7 +67,14 @@ namespace JustQuery
             {
                 string[] hostname = serverName.Text.Trim().Split(':');
                 _dbap.Server = hostname[0];
-                _dbap.Port = Int32.Parse(hostname[1]);
+                int port;
+                if (!Int32.TryParse(hostname[1], out port))
+                {
+                    e.Cancel = true;
+                    MessageBox.Show("Invalid connection details");
+                    return;
+                }
+                _dbap.Port = port;
             }
             else
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using JustQuery.Model;
 using Xunit;
 
@@ -44,12 +45,20 @@ namespace JustQuery.Tests
             {
                 "customers(id,name)", "invoices(customer_id,id,order_id)", "notes(body,id)", "order_items(id,order_id,product_id,quantity)",
                 "orders(customer_id,id)", "products(id,name)", "shipments(id,order_item_id)",
+                "stock(product_id,warehouse)", "transfers(from_warehouse,id,product_id,to_warehouse)",
             }.Select(t => string.Format("{0}.{1}.{2}", SampleDatabase.Name, schema, t)).ToList();
             expected.AddRange(new[]
             {
                 "invoices.customer_id=customers.id True", "invoices.order_id=orders.id True", "order_items.order_id=orders.id True",
                 "order_items.product_id=products.id True", "orders.customer_id=customers.id True", "shipments.order_item_id=order_items.id True",
+                // each key of two columns is one relationship, its columns paired in the key's order
+                "transfers.product_id=stock.product_id True", "transfers.from_warehouse=stock.warehouse True",
+                "transfers.product_id=stock.product_id True", "transfers.to_warehouse=stock.warehouse True",
             });
+            if (rdbms == "PostgreSQL")
+            {
+                expected.AddRange(new[] { "jq_sample.archive.bills(client_id,id)", "jq_sample.archive.clients(id)", "bills.client_id=clients.id True" });
+            }
             expected.Sort();
             Assert.Equal(expected, Describe(proj));
         }
@@ -86,6 +95,14 @@ namespace JustQuery.Tests
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "SELECT * FROM customers");
 
+            Assert.Throws<SerializationException>(() => Project.LoadProject(file));
+
+            // a file that the formatter wrote, of something other than a project
+            file = Path.GetTempFileName();
+            using (var stream = File.Create(file))
+            {
+                new BinaryFormatter().Serialize(stream, new List<string> { "customers" });
+            }
             Assert.Throws<SerializationException>(() => Project.LoadProject(file));
         }
     }

@@ -13,6 +13,9 @@ namespace JustQuery.Tests
     {
         public const string Name = "jq_sample";
 
+        /// <summary>A second PostgreSQL database, with a table in its public schema.</summary>
+        public const string Other = "jq_sample2";
+
         private static readonly string[] Tables =
         {
             "CREATE TABLE customers (id INT PRIMARY KEY, name VARCHAR(50))",
@@ -22,6 +25,18 @@ namespace JustQuery.Tests
             "CREATE TABLE invoices (id INT PRIMARY KEY, customer_id INT, order_id INT, FOREIGN KEY (customer_id) REFERENCES customers (id), FOREIGN KEY (order_id) REFERENCES orders (id))",
             "CREATE TABLE shipments (id INT PRIMARY KEY, order_item_id INT, FOREIGN KEY (order_item_id) REFERENCES order_items (id))",
             "CREATE TABLE notes (id INT PRIMARY KEY, body VARCHAR(200))",
+            // two keys of two columns each, from one table to another
+            "CREATE TABLE stock (product_id INT, warehouse INT, PRIMARY KEY (product_id, warehouse))",
+            "CREATE TABLE transfers (id INT PRIMARY KEY, product_id INT, from_warehouse INT, to_warehouse INT, " +
+                "FOREIGN KEY (product_id, from_warehouse) REFERENCES stock (product_id, warehouse), FOREIGN KEY (product_id, to_warehouse) REFERENCES stock (product_id, warehouse))",
+        };
+
+        // PostgreSQL alone: a schema whose foreign key has the name of one in public
+        private static readonly string[] ArchiveSchema =
+        {
+            "CREATE SCHEMA archive",
+            "CREATE TABLE archive.clients (id INT PRIMARY KEY)",
+            "CREATE TABLE archive.bills (id INT PRIMARY KEY, client_id INT, CONSTRAINT orders_customer_id_fkey FOREIGN KEY (client_id) REFERENCES archive.clients (id))",
         };
 
         private static readonly HashSet<string> Created = new HashSet<string>();
@@ -41,6 +56,12 @@ namespace JustQuery.Tests
                 {
                     Execute(dbap, null, "DROP DATABASE IF EXISTS " + Name + (rdbms == "PostgreSQL" ? " WITH (FORCE)" : string.Empty), "CREATE DATABASE " + Name);
                     Execute(dbap, Name, Tables);
+                    if (rdbms == "PostgreSQL")
+                    {
+                        Execute(dbap, Name, ArchiveSchema);
+                        Execute(dbap, null, "DROP DATABASE IF EXISTS " + Other + " WITH (FORCE)", "CREATE DATABASE " + Other);
+                        Execute(dbap, Other, "CREATE TABLE notes (id INT PRIMARY KEY)");
+                    }
                 }
             }
             return dbap;

@@ -123,6 +123,39 @@ namespace JustQuery.Tests
 
             UseOnly("FZ");
             Assert.Equal("order_items,orders,products,shipments", Tables(Assert.Single(GenerateQuery(columns))));
+
+            // not waiting for all: the chain finding nothing doesn't end the search, whichever ends first
+            UseOnly("FE");
+            SearchResult.IsFCEnabled = true;
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.Contains("order_items,orders,products,shipments", GenerateQuery(columns).Select(Tables));
+            }
+        }
+
+        [Fact]
+        public void AJoinOnAKeyOfTwoColumnsJoinsOnBoth()
+        {
+            var result = Assert.Single(GenerateQuery(Col("transfers", "id"), Col("stock", "warehouse")));
+
+            var on = result.Query.Split("\tON ")[1].Split("AND ").Select(c => c.Trim()).ToList();
+            Assert.Equal(2, on.Count);
+            Assert.Contains("jq_sample.public.transfers.product_id = jq_sample.public.stock.product_id", on);
+            Assert.Contains(on, c => c.EndsWith("_warehouse = jq_sample.public.stock.warehouse"));
+        }
+
+        [Fact]
+        public void MetaCodeListsTheSchemaOfEachDatabase()
+        {
+            UseOnly("FC");
+            var proj = Project.ReadProjectFromDbSchema(SampleDatabase.Provider("PostgreSQL"), new List<string> { SampleDatabase.Name, SampleDatabase.Other });
+            var directoryPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(directoryPath);
+
+            proj.WriteBase0Outputs(directoryPath);
+
+            var schemas = File.ReadAllLines(Path.Combine(directoryPath, "Meta_Code.txt")).Where(l => l.StartsWith("Schema;")).Select(l => l.Substring(0, l.LastIndexOf(';')));
+            Assert.Equal(new[] { "Schema;jq_sample.archive", "Schema;jq_sample.public", "Schema;jq_sample2.public" }, schemas.OrderBy(s => s));
         }
 
         [Fact]

@@ -136,6 +136,7 @@ namespace JustQuery.DbAccess
                                         ,'' AS Right_TableSchema
                                         ,REFERENCED_TABLE_NAME AS Right_TableName
                                         ,REFERENCED_COLUMN_NAME AS Right_ColumnName
+                                        ,CONSTRAINT_NAME AS ConstraintName
                                     FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE
                                     WHERE TABLE_SCHEMA = @catalog
                                         AND REFERENCED_TABLE_SCHEMA IS NOT NULL

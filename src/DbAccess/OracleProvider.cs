@@ -120,10 +120,12 @@ namespace JustQuery.DbAccess
                                             data_type AS DATA_TYPE
                                         FROM 
                                             all_tab_columns 
+                                        WHERE owner = :owner
                                         ORDER BY 1,2,3";
 
                 OracleCommand x = conn.CreateCommand() as OracleCommand;
                 x.CommandText = query;
+                x.Parameters.Add(new OracleParameter("owner", (object)catalog ?? DBNull.Value));
 
                 OracleDataAdapter sqlAdapter = new OracleDataAdapter(x);
 
@@ -148,11 +150,12 @@ namespace JustQuery.DbAccess
           "                          r_acc.owner AS Right_TableCatalog,\r\n" +
           "                          '' as Right_TableSchema,\r\n" +
           "                          r_acc.table_name Right_TableName,\r\n" +
-          "                          r_acc.column_name AS Right_ColumnName\r\n" +
+          "                          r_acc.column_name AS Right_ColumnName,\r\n" +
+          "                          l_alc.constraint_name AS ConstraintName\r\n" +
           "                    FROM all_cons_columns l_acc\r\n" +
           "                        INNER JOIN all_constraints l_alc ON l_alc.constraint_name = l_acc.constraint_name and l_alc.owner = l_acc.owner\r\n" +
           "                        INNER JOIN all_constraints r_alc ON r_alc.constraint_name = l_alc.r_constraint_name AND r_alc.owner = l_alc.r_owner\r\n" +
-          "                        INNER JOIN all_cons_columns r_acc ON r_acc.constraint_name = r_alc.constraint_name and r_acc.owner = r_alc.owner and r_acc.position = r_acc.position\r\n" +
+          "                        INNER JOIN all_cons_columns r_acc ON r_acc.constraint_name = r_alc.constraint_name and r_acc.owner = r_alc.owner and r_acc.position = l_acc.position\r\n" +
           "                    WHERE l_alc.constraint_type = 'R' AND l_alc.owner = :owner AND l_alc.status = 'ENABLED' and r_alc.status = 'ENABLED'";
 
 

@@ -153,12 +153,14 @@ namespace JustQuery.DbAccess
                                             KCU1.TABLE_CATALOG AS Right_TableCatalog,
                                             KCU1.TABLE_SCHEMA AS Right_TableSchema,
                                             KCU1.TABLE_NAME AS Right_TableName,
-                                            KCU1.COLUMN_NAME AS Right_ColumnName 
+                                            KCU1.COLUMN_NAME AS Right_ColumnName,
+                                            KCU.CONSTRAINT_NAME AS ConstraintName 
                                        FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE KCU 
                                        INNER JOIN INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS RC ON 
-                                            KCU.CONSTRAINT_NAME = RC.CONSTRAINT_NAME 
+                                            KCU.CONSTRAINT_NAME = RC.CONSTRAINT_NAME AND KCU.CONSTRAINT_SCHEMA = RC.CONSTRAINT_SCHEMA 
                                        INNER JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE KCU1 ON 
-                                            RC.UNIQUE_CONSTRAINT_NAME = KCU1.CONSTRAINT_NAME";
+                                            RC.UNIQUE_CONSTRAINT_NAME = KCU1.CONSTRAINT_NAME AND RC.UNIQUE_CONSTRAINT_SCHEMA = KCU1.CONSTRAINT_SCHEMA 
+                                            AND KCU.POSITION_IN_UNIQUE_CONSTRAINT = KCU1.ORDINAL_POSITION";
 
                 NpgsqlCommand x = conn.CreateCommand() as NpgsqlCommand;
                 x.CommandText = query;

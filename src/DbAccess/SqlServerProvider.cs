@@ -150,10 +150,12 @@ namespace JustQuery.DbAccess
                                         ,ISCC1.TABLE_SCHEMA AS Right_TableSchema 
                                         ,ISCC1.TABLE_NAME AS Right_TableName 
                                         ,ISCC1.COLUMN_NAME AS Right_ColumnName 
+                                        ,ISRC.CONSTRAINT_NAME AS ConstraintName 
                                     FROM 
                                         INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS ISRC 
-                                        LEFT JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE ISCC ON ISRC.UNIQUE_CONSTRAINT_NAME = ISCC.CONSTRAINT_NAME 
-                                        LEFT JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE ISCC1 ON ISRC.CONSTRAINT_NAME = ISCC1.CONSTRAINT_NAME";
+                                        LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE ISCC ON ISRC.CONSTRAINT_NAME = ISCC.CONSTRAINT_NAME AND ISRC.CONSTRAINT_SCHEMA = ISCC.CONSTRAINT_SCHEMA 
+                                        LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE ISCC1 ON ISRC.UNIQUE_CONSTRAINT_NAME = ISCC1.CONSTRAINT_NAME AND ISRC.UNIQUE_CONSTRAINT_SCHEMA = ISCC1.CONSTRAINT_SCHEMA 
+                                            AND ISCC.ORDINAL_POSITION = ISCC1.ORDINAL_POSITION";
 
                 conn.Open();
                 SqlCommand x = conn.CreateCommand() as SqlCommand;

@@ -148,7 +148,13 @@ namespace JustQuery.Model
                 }
                 else
                 {
-                    Task.WaitAny(pathTaskList.ToArray(), cancellationToken);
+                    // wait for the first algorithm that finds a join, or for all when none does
+                    var runningTasks = new List<Task<List<JoinPath>>>(pathTaskList);
+                    do
+                    {
+                        runningTasks.RemoveAt(Task.WaitAny(runningTasks.ToArray(), cancellationToken));
+                    }
+                    while (runningTasks.Count > 0 && !pathTaskList.Exists(t => t.Status == TaskStatus.RanToCompletion && t.Result != null && t.Result.Count > 0));
                     tokenSource.Cancel();
                 }
 

@@ -303,12 +303,15 @@ namespace JustQuery.Model
         public static Project LoadProject(string fileName)
         {
             IFormatter formatter = new BinaryFormatter();
-            Stream stream = new FileStream(fileName,
+            formatter.Binder = new ProjectFileBinder();
+            Project proj;
+            using (Stream stream = new FileStream(fileName,
                                       FileMode.Open,
                                       FileAccess.Read,
-                                      FileShare.Read);
-            var proj = formatter.Deserialize(stream) as Project;
-            stream.Close();
+                                      FileShare.Read))
+            {
+                proj = formatter.Deserialize(stream) as Project;
+            }
             proj._fileName = fileName;
             proj._dbap = Helpers.GetDbProvider(proj.RDBMS);
             foreach (var cat in proj.Catalogs)
@@ -338,11 +341,12 @@ namespace JustQuery.Model
                 this._fileName = fileName;
             }
              IFormatter formatter = new BinaryFormatter();
-             Stream stream = new FileStream(fileName,
+             using (Stream stream = new FileStream(fileName,
                                        FileMode.Create,
-                                       FileAccess.Write, FileShare.None);
-            formatter.Serialize(stream, this);
-            stream.Close();
+                                       FileAccess.Write, FileShare.None))
+            {
+                formatter.Serialize(stream, this);
+            }
             _isModified = false;
         }
 
@@ -398,9 +402,9 @@ namespace JustQuery.Model
             {
                 foreach (var tbl in cat.Tables)
                 {
-                    if (!addedSchemas.Contains(tbl.Schema))
+                    if (!addedSchemas.Contains(cat.Name + "." + tbl.Schema))
                     {
-                        addedSchemas.Add(tbl.Schema);
+                        addedSchemas.Add(cat.Name + "." + tbl.Schema);
                         sb.AppendFormat("Schema;{0}.{1};{2}\n", cat.Name, tbl.Schema, tbl.SchemaCode);
                     }
                 }
@@ -460,6 +464,36 @@ namespace JustQuery.Model
         }
     }
 
+    /// <summary>
+    /// Lets a project file hold only the types of a project, so that opening a file builds no other object.
+    /// </summary>
+    internal class ProjectFileBinder : SerializationBinder
+    {
+        private static readonly Type[] ProjectTypes =
+        {
+            typeof(Project), typeof(Catalog), typeof(Table), typeof(Column), typeof(Relationship), typeof(Tuple<Column, Column>),
+            typeof(List<Catalog>), typeof(List<Table>), typeof(List<Column>), typeof(List<Relationship>), typeof(List<Tuple<Column, Column>>),
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (var type in ProjectTypes)
+            {
+                if (WithoutAssemblies(type.FullName) == WithoutAssemblies(typeName))
+                {
+                    return type;
+                }
+            }
+            throw new SerializationException(string.Format("{0} is not part of a project", typeName));
+        }
+
+        // the assemblies that a file names for the type arguments vary with the runtime that wrote it
+        private static string WithoutAssemblies(string typeName)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(typeName, @", [^\[\]]*\]", "]");
+        }
+    }
+
     [Serializable]
     public class Relationship
     {
@@ -482,6 +516,7 @@ namespace JustQuery.Model
         public static List<Relationship> ReadRelationships(IDbAccessProvider dbap, List<Catalog> catalogs, ref int code)
         {
             var result = new List<Relationship>();
+            var constraintNames = new Dictionary<Relationship, string>();
             foreach (var cat in catalogs)
             {
                 var info = dbap.GetDatabaseRelations(cat.Name);
@@ -495,6 +530,7 @@ namespace JustQuery.Model
                     string col2SchemaName = row[5].ToString();
                     string col2TableName = row[6].ToString();
                     string col2Name = row[7].ToString();
+                    string constraintName = row[8].ToString();
 
                     var col1Cat = catalogs.Where(c => c.Name == col1CatalogName).First();
                     Table col1Table;
@@ -520,7 +556,7 @@ namespace JustQuery.Model
                     }
                     var col2 = col2Table.Columns.Where(col => col.Name == col2Name).First();
 
-                    var relationship = result.Find(r => r.Table1 == col1Table && r.Table2 == col2Table);
+                    var relationship = result.Find(r => r.Table1 == col1Table && r.Table2 == col2Table && constraintNames[r] == constraintName);
                     if (relationship == null)
                     {
                         relationship = new Relationship(col1Table, col2Table);
@@ -528,6 +564,7 @@ namespace JustQuery.Model
                         relationship.IsUserDefined = false;
                         relationship.IsEnabled = true;
                         relationship.Conditions = new List<Tuple<Column, Column>>();
+                        constraintNames.Add(relationship, constraintName);
                         result.Add(relationship);
                     }
                     var condition = relationship.Conditions.Find(c => c.Item1 == col1 && c.Item2 == col2);
