@@ -7,7 +7,8 @@ namespace JustQuery.Tests
 {
     /// <summary>
     /// The sample database "jq_sample" on the PostgreSQL and MariaDB servers named by JQ_PGSQL_SERVER
-    /// and JQ_MYSQL_SERVER (localhost by default), made anew once per run.
+    /// and JQ_MYSQL_SERVER (localhost by default), on JQ_PGSQL_PORT and JQ_MYSQL_PORT where set, made
+    /// anew once per run.
     /// </summary>
     internal static class SampleDatabase
     {
@@ -46,7 +47,7 @@ namespace JustQuery.Tests
         {
             var dbap = Helpers.GetDbProvider(rdbms);
             dbap.Server = Environment.GetEnvironmentVariable(rdbms == "PostgreSQL" ? "JQ_PGSQL_SERVER" : "JQ_MYSQL_SERVER") ?? "localhost";
-            dbap.Port = 0;
+            dbap.Port = int.Parse(Environment.GetEnvironmentVariable(rdbms == "PostgreSQL" ? "JQ_PGSQL_PORT" : "JQ_MYSQL_PORT") ?? "0");
             dbap.UserID = Environment.GetEnvironmentVariable("JQ_DB_USER") ?? "justquery";
             dbap.Password = Environment.GetEnvironmentVariable("JQ_DB_PASSWORD") ?? "justquery";
             dbap.UseIntegratedAuthentication = false;
