@@ -8,12 +8,12 @@ namespace JustQuery
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            DateTime x = (DateTime)value;
-            if (x == DateTime.MinValue)
+            DateTime time = (DateTime)value;
+            if (time == DateTime.MinValue)
             {
                 return string.Empty;
             }
-            return x.ToLocalTime().ToString();
+            return time.ToLocalTime().ToString();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

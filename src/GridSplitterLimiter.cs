@@ -8,8 +8,8 @@ namespace JustQuery
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            double g = (double)value;
-            return g > 250 ? g - 250 : g;
+            double width = (double)value;
+            return width > 250 ? width - 250 : width;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

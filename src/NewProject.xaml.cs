@@ -50,7 +50,7 @@ namespace JustQuery
             }
 
             // Do not want to execute this for every page transition
-            if (((FrameworkElement)(wizard.CurrentPage)).Name.CompareTo("DbConnect") != 0)
+            if (wizard.CurrentPage.Name.CompareTo("DbConnect") != 0)
             {
                 return;
             }
@@ -62,13 +62,12 @@ namespace JustQuery
             }
 
             // server name can be be of the format myserver:portnum
-            string s = serverName.Text;
-            if (s.Trim().Contains(":"))
+            if (serverName.Text.Trim().Contains(":"))
             {
-                string[] hostname = serverName.Text.Trim().Split(':');
-                _dbap.Server = hostname[0];
+                string[] hostAndPort = serverName.Text.Trim().Split(':');
+                _dbap.Server = hostAndPort[0];
                 int port;
-                if (!Int32.TryParse(hostname[1], out port))
+                if (!Int32.TryParse(hostAndPort[1], out port))
                 {
                     e.Cancel = true;
                     MessageBox.Show("Invalid connection details");

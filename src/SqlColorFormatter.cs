@@ -11,14 +11,14 @@ namespace JustQuery
         {
             FlowDocument fd = new FlowDocument();
             
-            string x = value as string;
+            string query = value as string;
 
-            if (string.IsNullOrEmpty(x))
+            if (string.IsNullOrEmpty(query))
             {
                 return fd;
             }
 
-            fd.Blocks.Add(new Paragraph(new Run(x)));
+            fd.Blocks.Add(new Paragraph(new Run(query)));
 
             return fd;
         }

@@ -117,9 +117,9 @@ namespace JustQuery.DbAccess
                 cmd.CommandText = sql;
                 cmd.Parameters.AddWithValue("@catalog", catalog);
                 var da = new MySqlDataAdapter(cmd);
-                var tableA = new DataTable();
-                da.Fill(tableA);
-                return tableA;
+                var dt = new DataTable();
+                da.Fill(dt);
+                return dt;
             }
         }
 
@@ -146,9 +146,9 @@ namespace JustQuery.DbAccess
                 cmd.CommandText = sql;
                 cmd.Parameters.AddWithValue("@catalog", catalog);
                 var da = new MySqlDataAdapter(cmd);
-                var tableA = new DataTable();
-                da.Fill(tableA);
-                return tableA;
+                var dt = new DataTable();
+                da.Fill(dt);
+                return dt;
             }
         }
     }

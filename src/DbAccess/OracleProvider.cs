@@ -54,9 +54,7 @@ namespace JustQuery.DbAccess
         public DbConnection GetDbConnection(string catalog = null)
         {
             string connectionString = GetConnectionString(catalog);
-
-            var x = new OracleConnection(connectionString);
-            return x;
+            return new OracleConnection(connectionString);
         }
 
         public string GetConnectionString(string catalog = null)
@@ -123,11 +121,11 @@ namespace JustQuery.DbAccess
                                         WHERE owner = :owner
                                         ORDER BY 1,2,3";
 
-                OracleCommand x = conn.CreateCommand() as OracleCommand;
-                x.CommandText = query;
-                x.Parameters.Add(new OracleParameter("owner", (object)catalog ?? DBNull.Value));
+                OracleCommand command = conn.CreateCommand() as OracleCommand;
+                command.CommandText = query;
+                command.Parameters.Add(new OracleParameter("owner", (object)catalog ?? DBNull.Value));
 
-                OracleDataAdapter sqlAdapter = new OracleDataAdapter(x);
+                OracleDataAdapter sqlAdapter = new OracleDataAdapter(command);
 
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
@@ -159,13 +157,13 @@ namespace JustQuery.DbAccess
           "                    WHERE l_alc.constraint_type = 'R' AND l_alc.owner = :owner AND l_alc.status = 'ENABLED' and r_alc.status = 'ENABLED'";
 
 
-                OracleCommand x = conn.CreateCommand() as OracleCommand;
+                OracleCommand command = conn.CreateCommand() as OracleCommand;
 
-                x.CommandText = query;
-                x.Parameters.Add(new OracleParameter("owner", (object)catalog ?? DBNull.Value));
+                command.CommandText = query;
+                command.Parameters.Add(new OracleParameter("owner", (object)catalog ?? DBNull.Value));
 
 
-                OracleDataAdapter sqlAdapter = new OracleDataAdapter(x);
+                OracleDataAdapter sqlAdapter = new OracleDataAdapter(command);
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
                 return dt;

@@ -128,10 +128,10 @@ namespace JustQuery.DbAccess
                                        WHERE IST.TABLE_SCHEMA NOT IN ('information_schema', 'pg_catalog')
                                        ORDER BY 1,2,3";
 
-                NpgsqlCommand x =  conn.CreateCommand() as NpgsqlCommand;
-                x.CommandText = query;
+                NpgsqlCommand command =  conn.CreateCommand() as NpgsqlCommand;
+                command.CommandText = query;
 
-                NpgsqlDataAdapter sqlAdapter = new NpgsqlDataAdapter(x);
+                NpgsqlDataAdapter sqlAdapter = new NpgsqlDataAdapter(command);
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
                 return dt;
@@ -162,9 +162,9 @@ namespace JustQuery.DbAccess
                                             RC.UNIQUE_CONSTRAINT_NAME = KCU1.CONSTRAINT_NAME AND RC.UNIQUE_CONSTRAINT_SCHEMA = KCU1.CONSTRAINT_SCHEMA 
                                             AND KCU.POSITION_IN_UNIQUE_CONSTRAINT = KCU1.ORDINAL_POSITION";
 
-                NpgsqlCommand x = conn.CreateCommand() as NpgsqlCommand;
-                x.CommandText = query;
-                NpgsqlDataAdapter sqlAdapter = new NpgsqlDataAdapter(x);
+                NpgsqlCommand command = conn.CreateCommand() as NpgsqlCommand;
+                command.CommandText = query;
+                NpgsqlDataAdapter sqlAdapter = new NpgsqlDataAdapter(command);
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
                 return dt;

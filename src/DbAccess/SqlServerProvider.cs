@@ -125,10 +125,10 @@ namespace JustQuery.DbAccess
                                         ORDER BY 1,2,3";
 
                 conn.Open();
-                SqlCommand x = conn.CreateCommand() as SqlCommand;
-                x.CommandText = query;
+                SqlCommand command = conn.CreateCommand() as SqlCommand;
+                command.CommandText = query;
                 
-                SqlDataAdapter sqlAdapter = new SqlDataAdapter(x);
+                SqlDataAdapter sqlAdapter = new SqlDataAdapter(command);
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
                 
@@ -158,9 +158,9 @@ namespace JustQuery.DbAccess
                                             AND ISCC.ORDINAL_POSITION = ISCC1.ORDINAL_POSITION";
 
                 conn.Open();
-                SqlCommand x = conn.CreateCommand() as SqlCommand;
-                x.CommandText = query;
-                SqlDataAdapter sqlAdapter = new SqlDataAdapter(x);
+                SqlCommand command = conn.CreateCommand() as SqlCommand;
+                command.CommandText = query;
+                SqlDataAdapter sqlAdapter = new SqlDataAdapter(command);
                 DataTable dt = new DataTable();
                 sqlAdapter.Fill(dt);
                 return dt;

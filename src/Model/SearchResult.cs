@@ -87,10 +87,10 @@ namespace JustQuery.Model
                 return joinPathList;
             }
 
-            int numOfCols = 0;
+            int numOfTables = 0;
             foreach (var c in proj.Catalogs)
             {
-                numOfCols += c.Tables.Count;
+                numOfTables += c.Tables.Count;
             }
 
             List<IZigZag> zigzagList = new List<IZigZag>();
@@ -139,7 +139,7 @@ namespace JustQuery.Model
             {
                 foreach (IZigZag z in zigzagList)
                 {
-                    pathTaskList.Add(z.ProcessAsync(tableList.ToString(), numOfCols, riFilePath, GetJoinPathList(proj), tokenSource.Token));
+                    pathTaskList.Add(z.ProcessAsync(tableList, numOfTables, riFilePath, GetJoinPathList(proj), tokenSource.Token));
                 }
 
                 if (IsWaitForAll)
